@@ -1,0 +1,23 @@
+namespace WindowsFormsApplication1.Properties {
+    
+    
+    [global::System.Runtime.CompilerServices.CompilerGeneratedAttribute()]
+    [global::System.CodeDom.Compiler.GeneratedCodeAttribute("Microsoft.VisualStudio.Editors.SettingsDesigner.SettingsSingleFileGenerator", "9.0.0.0")]
+    internal sealed partial class Settings : global::System.Configuration.ApplicationSettingsBase {
+        
+        /// <summary>
+        /// Wrapped with Synchronized so that the single shared instance can be read and written
+        /// from more than one thread.
+        /// </summary>
+        private static Settings defaultInstance = ((Settings)(global::System.Configuration.ApplicationSettingsBase.Synchronized(new Settings())));
+        
+#region Méthodes
+
+        public static Settings Default {
+            get {
+                return defaultInstance;
+            }
+        }
+#endregion
+    }
+}
