@@ -277,6 +277,10 @@ namespace WiiKoonekt {
         /// Menu Recherche
         /// </summary>
         private void mnuSearch_Click(object sender, System.EventArgs e) {
+
+            // Bound to a copy of the list, so that each click reads it afresh.
+            cmbDevices.DisplayMember = "DeviceName";
+            cmbDevices.DataSource = ServBT.getListeClient().Clone();
         }
 
         /// <summary>
