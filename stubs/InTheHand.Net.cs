@@ -32,8 +32,6 @@ namespace InTheHand.Net {
 namespace InTheHand.Net.Bluetooth {
 
     public enum RadioMode {
-        PowerOff,
-        Connectable,
         Discoverable
     }
 
