@@ -186,6 +186,12 @@ namespace WiiKoonekt.Tests {
             RemoteControlForm form = Start(null);
             Click(form, "mnuClose");
             Assert.True(form.IsDisposed);
+
+            // Closed while the Bluetooth search runs: the search goes on to its end, with no crash.
+            form = Start(Sample);
+            Click(form, "mnuSC");
+            Click(form, "mnuClose");
+            PumpUntil(() => Linked(form).Count == 2);
         }
     }
 }

@@ -59,6 +59,10 @@ namespace WiiKoonekt {
         /// </summary>
         protected override void Dispose(bool disposing) {
 
+            if (disposing && (components != null)) {
+
+                components.Dispose();
+            }
             base.Dispose(disposing);
         }
 
@@ -232,8 +236,10 @@ namespace WiiKoonekt {
         private void mnuSC_Click(object sender, System.EventArgs e) {
 
             // The Bluetooth search runs on its own thread while the remote search below runs on
-            // the UI thread. Its messages reach the status bar through Status.
+            // the UI thread. Its messages reach the status bar through Status. It runs in the
+            // background, so that closing the window ends the program.
             Thread RechercheBlueT = new Thread(new ThreadStart(ServBT.RechercheBluetooth));
+            RechercheBlueT.IsBackground = true;
             
             RechercheBlueT.Start();
             
@@ -347,11 +353,13 @@ namespace WiiKoonekt {
 
             // When called from the search thread, BeginInvoke followed by EndInvoke blocks the
             // caller until the UI thread has set the text. The UI thread must not wait on that
-            // thread, or both would block.
+            // thread, or both would block. Once the window is closed, the message is dropped.
             if (this.InvokeRequired) {
                 
                 InvokeStatus iStatus = new InvokeStatus(Status);
-                this.EndInvoke(this.BeginInvoke(iStatus, new object[] { message }));
+                try {
+                    this.EndInvoke(this.BeginInvoke(iStatus, new object[] { message }));
+                } catch (InvalidOperationException) { }
             
             } else {
                 
@@ -370,7 +378,8 @@ namespace WiiKoonekt {
                 int cpt = 0;
                 
                 // ServBT is created in Form1_Load. Its list exists even when no radio was found.
-                foreach (BluetoothDeviceInfo conn in this.ServBT.getListeClient()) {
+                // A copy is counted, as the search thread may add to the list meanwhile.
+                foreach (BluetoothDeviceInfo conn in this.ServBT.getListeClient().ToArray()) {
                     
                     // Refreshed so that Connected shows the current link state, not the state
                     // cached at discovery.
@@ -432,10 +441,12 @@ namespace WiiKoonekt {
             }
             
             // The list is created outside the try so that getListeClient never returns null, even
-            // without a radio.
-            listeClientBT = new System.Collections.ArrayList();
+            // without a radio. It is shared by the search thread and the UI thread.
+            listeClientBT = System.Collections.ArrayList.Synchronized(new System.Collections.ArrayList());
         }
 
+        // One search at a time: a search started meanwhile waits for this one to end.
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
         public void RechercheBluetooth() {
 
             // bc stays null when the radio could not be started.
