@@ -203,7 +203,7 @@ namespace WiiKoonekt {
             this.Icon = null;
             this.Menu = this.mainMenu1;
             this.Name = "RemoteControlForm";
-            this.Load += new System.EventHandler(this.Form1_Load);
+            this.Load += new System.EventHandler(this.RemoteControlForm_Load);
             this.KeyUp += new System.Windows.Forms.KeyEventHandler(this.RemoteControlForm_KeyUp);
             ((System.ComponentModel.ISupportInitialize)(this.stPan)).EndInit();
             ((System.ComponentModel.ISupportInitialize)(this.stCon)).EndInit();
@@ -223,7 +223,7 @@ namespace WiiKoonekt {
         /// <summary>
         /// Chargement de l'application
         /// </summary>
-        private void Form1_Load(object sender, System.EventArgs e) {
+        private void RemoteControlForm_Load(object sender, System.EventArgs e) {
 
             voix = new SpeechLib.SpVoiceClass();
             
@@ -377,7 +377,7 @@ namespace WiiKoonekt {
 
                 int cpt = 0;
                 
-                // ServBT is created in Form1_Load. Its list exists even when no radio was found.
+                // ServBT is created in RemoteControlForm_Load. Its list exists even when no radio was found.
                 // A copy is counted, as the search thread may add to the list meanwhile.
                 foreach (BluetoothDeviceInfo conn in this.ServBT.getListeClient().ToArray()) {
                     
