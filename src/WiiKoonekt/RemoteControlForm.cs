@@ -377,8 +377,8 @@ namespace WiiKoonekt {
 
                 int cpt = 0;
                 
-                // ServBT is created in RemoteControlForm_Load. Its list exists even when no radio was found.
-                // A copy is counted, as the search thread may add to the list meanwhile.
+                // ServBT is created in RemoteControlForm_Load. Its list exists even when no radio was
+                // found. A copy is counted, as the search thread may add to the list meanwhile.
                 foreach (BluetoothDeviceInfo conn in this.ServBT.getListeClient().ToArray()) {
                     
                     // Refreshed so that Connected shows the current link state, not the state
